@@ -90,8 +90,11 @@ namespace SqlServer
 
 		static void Batch(MySqlConnection db, string sql, Tokens t)
 		{
-			Run(t, 0xFD, () => new MySqlCommand(sql, db), Regex.IsMatch(sql, @"^\s*(insert|update|delete|replace)\b", RegexOptions.IgnoreCase));
+			Run(t, 0xFD, () => new MySqlCommand(sql, db), Dml(sql));
 		}
+
+		// Whether a statement's rows affected are sent even when there are none (MariaDB counts 0 for DDL too).
+		static bool Dml(string sql) => Regex.IsMatch(sql, @"^\s*(insert|update|delete|replace)\b", RegexOptions.IgnoreCase);
 
 		static void Rpc(MySqlConnection db, Reader r, Tokens t)
 		{
@@ -112,7 +115,7 @@ namespace SqlServer
 				MySqlCommand proc = new MySqlCommand(name.Split('.').Last().Trim('[', ']'), db) { CommandType = System.Data.CommandType.StoredProcedure };
 				foreach (var p in ps) proc.Parameters.AddWithValue(p.Key, p.Value);
 				return proc;
-			}, name != "#10");
+			}, name != "#10" || Dml((string)ps[0].Value));
 		}
 
 		// Answers SqlCommandBuilder.DeriveParameters from information_schema: the return value first,

@@ -110,6 +110,7 @@ public class DataTests
 		db.ExecuteSQL("DROP TABLE IF EXISTS j8; CREATE TABLE j8 (id INT, name VARCHAR(20))");
 		Assert.Equal(1, db.ExecuteSql("INSERT INTO j8 VALUES (@id, @name)", Par("@id", SqlDbType.Int, 8), Par("@name", SqlDbType.NVarChar, "八")));
 		Assert.Equal(1, db.ExecuteSql("UPDATE j8 SET id = 9"));
+		Assert.Equal(0, db.ExecuteSql("DELETE FROM j8 WHERE id = @id", Par("@id", SqlDbType.Int, 99)));
 		Assert.Equal("八", db.GetScal("SELECT name FROM j8 WHERE id = 9"));
 	}
 
