@@ -50,7 +50,7 @@ namespace SqlServer
 						if (type == 0x12) t.Bytes(0, 0, 26, 0, 6, 1, 0, 32, 0, 1, 2, 0, 33, 0, 1, 3, 0, 34, 0, 4, 4, 0, 38, 0, 1, 0xFF,
 							16, 0, 0x0F, 0xA3, 0, 0, 2, 0, 0, 0, 0, 0, 0);
 						else if (type == 0x10) { db = Login(msg, t); if (db == null) { Send(net, t); return; } }
-						else if (type == 0x01) Batch(db, Encoding.Unicode.GetString(msg, Headers(msg), msg.Length - Headers(msg)), t);
+						else if (type == 0x01) Batch(db, Encoding.Unicode.GetString(msg[Headers(msg)..]), t);
 						else if (type == 0x03) Rpc(db, new Reader(msg, Headers(msg)), t);
 						else if (type == 0x06) t.Done(0xFD, 0x20, 0, 0);
 						else t.Error(50000, "TDS message type " + type + " is not handled", 16).Done(0xFD, 2, 0, 0);
@@ -307,32 +307,35 @@ namespace SqlServer
 				return new byte[] { 0xE7, 0xFF, 0xFF }.Concat(Collation).ToArray();
 			}
 
+			// A text column's value is PLP (all FF for NULL); any other is a length byte (0 for NULL) and its bytes.
 			void Value(Type type, byte scale, object v)
 			{
 				bool isNull = v == null || v is DBNull;
-				if (type == typeof(short)) Bytes(isNull ? new byte[1] : new byte[] { 2 }.Concat(BitConverter.GetBytes((short)v)).ToArray());
-				else if (type == typeof(int)) Bytes(isNull ? new byte[1] : new byte[] { 4 }.Concat(BitConverter.GetBytes((int)v)).ToArray());
-				else if (type == typeof(long)) Bytes(isNull ? new byte[1] : new byte[] { 8 }.Concat(BitConverter.GetBytes((long)v)).ToArray());
-				else if (type == typeof(double)) Bytes(isNull ? new byte[1] : new byte[] { 8 }.Concat(BitConverter.GetBytes((double)v)).ToArray());
-				else if (isNull && (type == typeof(decimal) || type == typeof(DateTime))) Bytes(0);
-				else if (type == typeof(decimal))
+				if (TypeInfo(type, scale)[0] == 0xE7)
 				{
-					decimal d = (decimal)v;
-					byte[] mag = new BigInteger(Math.Abs(d) * (decimal)Math.Pow(10, scale)).ToByteArray();
-					Bytes(17, (byte)(d < 0 ? 0 : 1)).Bytes(mag).Bytes(new byte[16 - mag.Length]);
-				}
-				else if (type == typeof(DateTime))
-				{
-					long ticks = ((DateTime)v).Ticks;
-					Bytes(8).Bytes(BitConverter.GetBytes(ticks % TimeSpan.TicksPerDay)[..5]).Bytes(BitConverter.GetBytes(ticks / TimeSpan.TicksPerDay)[..3]);
-				}
-				else if (isNull) Bytes(Enumerable.Repeat((byte)0xFF, 8).ToArray());
-				else
-				{
+					if (isNull) { Bytes(Enumerable.Repeat((byte)0xFF, 8).ToArray()); return; }
 					byte[] s = Encoding.Unicode.GetBytes(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture));
 					Bytes(BitConverter.GetBytes((long)s.Length)).Bytes(BitConverter.GetBytes(s.Length)).Bytes(s).Bytes(0, 0, 0, 0);
+					return;
 				}
+				byte[] data = isNull ? new byte[0]
+					: type == typeof(short) ? BitConverter.GetBytes((short)v)
+					: type == typeof(int) ? BitConverter.GetBytes((int)v)
+					: type == typeof(long) ? BitConverter.GetBytes((long)v)
+					: type == typeof(double) ? BitConverter.GetBytes((double)v)
+					: type == typeof(decimal) ? Decimal((decimal)v, scale)
+					: DateTime2((DateTime)v);
+				Bytes((byte)data.Length).Bytes(data);
 			}
+
+			static byte[] Decimal(decimal d, byte scale)
+			{
+				byte[] mag = new BigInteger(Math.Abs(d) * (decimal)Math.Pow(10, scale)).ToByteArray();
+				return new[] { (byte)(d < 0 ? 0 : 1) }.Concat(mag).Concat(new byte[16 - mag.Length]).ToArray();
+			}
+
+			static byte[] DateTime2(DateTime v) => BitConverter.GetBytes(v.Ticks % TimeSpan.TicksPerDay)[..5]
+				.Concat(BitConverter.GetBytes(v.Ticks / TimeSpan.TicksPerDay)[..3]).ToArray();
 		}
 	}
 }
