@@ -351,15 +351,21 @@ namespace DBHelper
 			dbCom.Connection =dbConn ;
 			dbCom.CommandType =CommandType.StoredProcedure ;
 			dbCom.CommandText =Procname;
-			// para must not be null, since its Length is read here.
-			for(int i=0;i<para.Length ;i++)
+			try
 			{
-				dbCom.Parameters.Add(para[i]);
+				// para must not be null, since its Length is read here.
+				for(int i=0;i<para.Length ;i++)
+				{
+					dbCom.Parameters.Add(para[i]);
+				}
+				dbCom.ExecuteNonQuery();
 			}
-			dbCom.ExecuteNonQuery();
-			dbConn.Close();
-			dbCom.Dispose();
-			dbConn.Dispose ();
+			finally
+			{
+				dbConn.Close();
+				dbCom.Dispose();
+				dbConn.Dispose ();
+			}
 		}
 		#endregion
 
@@ -385,12 +391,19 @@ namespace DBHelper
 			cmd.CommandText =sql ;
 			SqlDataAdapter da=new SqlDataAdapter();
 			da.SelectCommand = cmd;
-			// If ds already has a table with this name, the rows are added to it rather than
-			// replacing it.
-			da.Fill (ds,name);
-			conn.Close ();
-			cmd.Dispose ();
-			conn.Dispose ();
+			try
+			{
+				// If ds already has a table with this name, the rows are added to it rather than
+				// replacing it.
+				da.Fill (ds,name);
+			}
+			finally
+			{
+				conn.Close ();
+				cmd.Dispose ();
+				da.Dispose ();
+				conn.Dispose ();
+			}
 		}
 		#endregion
 

@@ -91,6 +91,9 @@ public class DataTests
 			"CREATE PROCEDURE j6add(IN num INT, IN word VARCHAR(20)) BEGIN INSERT INTO j6 VALUES (num, word); END");
 		db.ExecutePar("j6add", new[] { Par("@word", SqlDbType.NVarChar, "六"), Par("@num", SqlDbType.Int, 6) });
 		Assert.Equal("六", db.GetScal("SELECT name FROM j6 WHERE id = 6"));
+		// A failed call gives its connection back; more than the pool's 100 held would time out.
+		for (int i = 0; i < 101; i++)
+			Assert.Throws<SqlException>(() => db.ExecutePar("j6add", new[] { Par("@num", SqlDbType.NVarChar, "six") }));
 	}
 
 	[Fact]
@@ -123,6 +126,8 @@ public class DataTests
 		db.FillDataSet("SELECT id FROM j9", ds, "nums");
 		db.FillDataSet("SELECT id FROM j9 WHERE id = 2", ds, "nums");
 		Assert.Equal(new object[] { 1, 2, 2 }, ds.Tables["nums"].Rows.Cast<DataRow>().Select(r => r["id"]));
+		for (int i = 0; i < 101; i++)
+			Assert.Throws<SqlException>(() => db.FillDataSet("SELECT id FROM no_such_table", ds, "nums"));
 	}
 
 	[Fact]
