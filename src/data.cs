@@ -145,8 +145,7 @@ namespace DBHelper
 			// details are lost.
 			try
 			{
-				DataSet  ds=SqlHelper.ExecuteDataset( sqlconns,CommandType.Text,StrSql );
-				return ds.Tables[0].Rows[0];
+				return SqlHelper.ExecuteDataset( sqlconns,CommandType.Text,StrSql ).Tables[0].Rows[0];
 			}
 			catch
 			{
@@ -269,8 +268,7 @@ namespace DBHelper
                 try
                 {
                     connection.Open();
-                    int rows = cmd.ExecuteNonQuery();
-                    return rows;
+                    return cmd.ExecuteNonQuery();
                 }
                 catch (System.Data.SqlClient.SqlException e)
                 {
@@ -417,14 +415,13 @@ namespace DBHelper
 		
 			// The non-greedy pattern removes each span from '<' to the nearest '>'. '.' does not
 			// match a newline, so a tag split across lines is left in place.
-			Regex  regex1=new Regex ("<.+?>",RegexOptions.IgnoreCase); 
-			string strOutput=regex1.Replace(strHtml,""); 
+			Regex  regex=new Regex ("<.+?>",RegexOptions.IgnoreCase); 
+			string strOutput=regex.Replace(strHtml,""); 
 			// Text of 18 characters or fewer is returned whole. For 20 characters, the result is
 			// the first 15 plus "......", which is 21 characters.
 			if(strOutput.Length>18)
 			{
-				string tittle=strOutput.Substring (0,15)+"......";
-				return tittle;
+				return strOutput.Substring (0,15)+"......";
 			}
 			return strOutput;
 		}
