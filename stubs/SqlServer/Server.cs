@@ -222,7 +222,7 @@ namespace SqlServer
 			public byte[] Take(int n) { at += n; return m[(at - n)..at]; }
 			public string Str(int chars) => Encoding.Unicode.GetString(Take(2 * chars));
 
-			// One RPC parameter: name, status, TYPE_INFO and value, for the types the jobs send.
+			// One RPC parameter: name, status, TYPE_INFO and value, for the types that DBHelper's calls send.
 			public KeyValuePair<string, object> Param()
 			{
 				string name = Str(U8());
